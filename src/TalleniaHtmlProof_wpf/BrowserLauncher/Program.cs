@@ -41,7 +41,7 @@ namespace BrowserLauncher
                     var command = arg.Substring(1);
                     if (command.StartsWith(CommandBrowser, StringComparison.Ordinal))
                     {
-                        var commandParam = command.Substring(2);
+                        var commandParam = command.Substring(CommandBrowser.Length);
                         if (commandParam == CommandBrowserChrome)
                         {
                             browserType = BrowserType.Chrome;
